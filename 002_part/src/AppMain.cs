@@ -13,8 +13,8 @@ namespace iAppli
 		public static void Main (string[] args)
 		{
 			using (AppBase app = new AppBase()) {
-				Font.SetScriptString(Font.TScriptType.Level1 , "$x<", ">");
-				Font.SetScriptString(Font.TScriptType.Level2, "$w<", ">");
+				Font.SetScriptString(Font.TScriptType.kOffsetX, "$x<", ">");
+				Font.SetScriptString(Font.TScriptType.kSizeX, "$w<", ">");
 				AppInfo[] info = new AppInfo[3];
 				
 				info[0] = new AppInfo();

@@ -1,8 +1,6 @@
 using System;
 using Sce.PlayStation.Core;
 using Sce.PlayStation.Core.Graphics;
-using com.quaravex.util;
-using com.quaravex.io;
 
 namespace iGraphics{
 	public class Config{

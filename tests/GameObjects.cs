@@ -1,0 +1,96 @@
+// The host's part for the program's tests: Main run once through the JavaCore stand-in, and small builders of
+// the game's classes, objects and methods.
+using System.Collections.Generic;
+using System.Linq;
+using iAppli;
+using JavaCore;
+using JavaCore.VM;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Game
+{
+	static RegisteredTitle[] titles;
+
+	/// <summary>What Main registered: 0 Eringya, 1 Jigoku, 2 Poitto.</summary>
+	public static RegisteredTitle[] Titles
+	{
+		get {
+			if (titles == null) {
+				AppMain.Main(new string[0]);
+				titles = AppBase.Titles;
+			}
+			return titles;
+		}
+	}
+
+	public static Environment Env()
+	{
+		return new Environment(new VirtualMachine());
+	}
+
+	public static JavaClass Class(int fields, int statics = 0, int constants = 0, int methods = 0)
+	{
+		return new JavaClass("game", fields, statics, constants, methods);
+	}
+
+	public static JavaObject Obj(JavaClass cls, params (int index, object value)[] fields)
+	{
+		JavaObject o = new JavaObject(cls);
+		foreach (var f in fields)
+			o.fields[f.index].SetObject(f.value);
+		return o;
+	}
+
+	public static JavaObject Str(Environment env, string text)
+	{
+		return new JavaObject(env.vm.StringClass, text);
+	}
+
+	public static string Text(object str)
+	{
+		return str == null ? null : new string(((JavaObject)str).fields[0].GetCharArray());
+	}
+
+	/// <summary>Pushes the arguments and runs the native registered under <paramref name="signature"/>.</summary>
+	public static void Call(Environment env, int title, string signature, params object[] args)
+	{
+		foreach (object a in args)
+			env.DataStack.Push(a);
+		env.ExecuteFromNative(Titles[title].Natives[signature]);
+	}
+
+	/// <summary>Java's String.hashCode, as the game's strings hash on PSM.</summary>
+	public static int JavaHash(string s)
+	{
+		return s.Aggregate(0, (h, c) => unchecked(31 * h + c));
+	}
+}
+
+/// <summary>A game method that logs its name and arguments and pushes its result, if any.</summary>
+class Recorder : Method
+{
+	readonly List<(string name, object[] args)> log;
+	readonly string name;
+	readonly int argc;
+	readonly object result;
+
+	public Recorder(List<(string, object[])> log, string name, int argc, object result = null) : base(1)
+	{
+		this.log = log;
+		this.name = name;
+		this.argc = argc;
+		this.result = result;
+	}
+
+	public override void Execute(Environment env)
+	{
+		object[] args = new object[argc];
+		for (int i = argc - 1; i >= 0; i--)
+			args[i] = env.DataStack.Pop();
+		log.Add((name, args));
+		if (result != null)
+			env.DataStack.Push(result);
+	}
+}
