@@ -1,7 +1,8 @@
 // The host's part for the program's tests: Main run once through the JavaCore stand-in, and small builders of
 // the game's classes, objects and methods.
+using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
+using System.Text;
 using iAppli;
 using JavaCore;
 using JavaCore.VM;
@@ -12,6 +13,11 @@ using Xunit;
 static class Game
 {
 	static RegisteredTitle[] titles;
+
+	static Game()
+	{
+		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+	}
 
 	/// <summary>What Main registered: 0 Eringya, 1 Jigoku, 2 Poitto.</summary>
 	public static RegisteredTitle[] Titles
@@ -61,10 +67,19 @@ static class Game
 		env.ExecuteFromNative(Titles[title].Natives[signature]);
 	}
 
-	/// <summary>Java's String.hashCode, as the game's strings hash on PSM.</summary>
-	public static int JavaHash(string s)
+	/// <summary>The text as the game holds it: its Shift-JIS bytes, one char each.</summary>
+	public static string Sjis(string text)
 	{
-		return s.Aggregate(0, (h, c) => unchecked(31 * h + c));
+		return Encoding.Latin1.GetString(Encoding.GetEncoding(932).GetBytes(text));
+	}
+
+	/// <summary>Posts to a title's proxy: the query as name, value pairs.</summary>
+	public static byte[] Post(int title, string url, params string[] query)
+	{
+		Hashtable q = new Hashtable();
+		for (int i = 0; i < query.Length; i += 2)
+			q[query[i]] = query[i + 1];
+		return Titles[title].Proxy(Env(), url, q);
 	}
 }
 

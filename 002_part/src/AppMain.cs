@@ -633,7 +633,7 @@ namespace iAppli
 		    	JavaObject TMP = Card_Index as JavaObject;
 		    	
 		    	String c = (new String(TMP.fields[0].GetCharArray())).Trim();
-		    	int u = c.GetHashCode();
+		    	int u = hashCode(c);
 		    	
 		    	TMP = new JavaObject(env.vm.StringClass, c);
 		    	char[] d = TMP.fields[0].GetCharArray();
@@ -935,7 +935,7 @@ namespace iAppli
 					for(int i = 0; i < QX_mes.Length; i++){
 	    	        	JC_mesS[i] = QX_mes[i] as JavaObject;
 	    	        	stringst[i] = new String( JC_mesS[i].fields[0].GetCharArray());
-	    	        	int hash = stringst[i].GetHashCode();
+	    	        	int hash = hashCode(stringst[i]);
 						
 						char[] d = JC_mesS[i].fields[0].GetCharArray();
 				    	byte[] e = new byte[d.Length];
@@ -954,7 +954,7 @@ namespace iAppli
 			        for(int i = 0; i < EB_selecttxt.Length; i++){
 		    	        	JC_mesS[i] = EB_selecttxt[i] as JavaObject;
 		    	        	stringst[i] = new String( JC_mesS[i].fields[0].GetCharArray());
-		    	        	int hash = stringst[i].GetHashCode();
+		    	        	int hash = hashCode(stringst[i]);
 						
 						char[] d = JC_mesS[i].fields[0].GetCharArray();
 				    	byte[] e = new byte[d.Length];
@@ -1201,6 +1201,14 @@ namespace iAppli
 			
 	    	public static int toFp(int i) {
 	    		return i << 12;
+	    	}
+	    	
+	    	public static int hashCode(String s) {
+	    		int h = 0;
+	    		for (int i = 0; i < s.Length; i++) {
+	    			h = 31 * h + s[i];
+	    		}
+	    		return h;
 	    	}
 	    	   
 	    	public static int round(int i, int j) {
