@@ -1091,7 +1091,7 @@ namespace iGraphics
 			if (item3[icount3].pcount > 0)
 			{
 				icount3++;
-				item3[icount3].pindex = item3[icount3 - 1].pcount;
+				item3[icount3].pindex = pcount3;
 			}
 			view3.M11= view[0] / 4096.0f;
 			view3.M12= view[1] / 4096.0f;
@@ -1222,7 +1222,7 @@ namespace iGraphics
 				{
 					icount3++;
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
-					item3[icount3].pindex = item3[icount3 - 1].pcount;
+					item3[icount3].pindex = pcount3;
 				}
 				if ((attr & 0x40) != 0)
 				{
@@ -1298,7 +1298,7 @@ namespace iGraphics
 				{
 					icount3++;
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
-					item3[icount3].pindex = item3[icount3 - 1].pcount;
+					item3[icount3].pindex = pcount3;
 				}
 				if ((attr & 0x40) != 0)
 				{
@@ -1376,7 +1376,7 @@ namespace iGraphics
 				{
 					icount3++;
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
-					item3[icount3].pindex = item3[icount3 - 1].pcount;
+					item3[icount3].pindex = pcount3;
 				}
 				if ((attr & 0x40) != 0)
 				{

@@ -986,7 +986,7 @@ namespace iGraphics
 			command.i0 = type;
 			command.ia0 = gIntArray[index0];
 			command.ia1 = gIntArray[index1];
-			command.i1 = offset;
+			command.i1 = 0;
 			command.i2 = length;
 			command.i3 = attr;
 			inIndex = (inIndex + 1) % commands.Length;
