@@ -38,7 +38,7 @@ static class Game
 
 	public static JavaClass Class(int fields, int statics = 0, int constants = 0, int methods = 0)
 	{
-		return new JavaClass("game", fields, statics, constants, methods);
+		return new JavaClass(fields, statics, constants, methods);
 	}
 
 	public static JavaObject Obj(JavaClass cls, params (int index, object value)[] fields)

@@ -34,16 +34,14 @@ namespace JavaCore.VM
 
 	public class JavaClass
 	{
-		public readonly string name;
 		public readonly int fields_count;
 		public Slot[] static_fields;
 		public Slot[] constants;
 		public Method[] methods;
 		public JavaClass super;
 
-		public JavaClass(string name, int fieldsCount, int staticFieldsCount, int constantsCount, int methodsCount)
+		public JavaClass(int fieldsCount, int staticFieldsCount, int constantsCount, int methodsCount)
 		{
-			this.name = name;
 			fields_count = fieldsCount;
 			static_fields = Slot.Allocate(staticFieldsCount);
 			constants = Slot.Allocate(constantsCount);
@@ -112,6 +110,6 @@ namespace JavaCore.VM
 
 	public class VirtualMachine
 	{
-		public readonly JavaClass StringClass = new JavaClass("java/lang/String", 3, 0, 0, 0);
+		public readonly JavaClass StringClass = new JavaClass(3, 0, 0, 0);
 	}
 }
