@@ -64,7 +64,7 @@ namespace Sce.PlayStation.Core.Graphics
 		}
 	}
 
-	public class FrameBuffer : IDisposable
+	public class FrameBuffer
 	{
 		public Texture2D ColorTarget { get; private set; }
 
@@ -74,10 +74,6 @@ namespace Sce.PlayStation.Core.Graphics
 		}
 
 		public void SetDepthTarget(Texture2D texture)
-		{
-		}
-
-		public void Dispose()
 		{
 		}
 	}
@@ -165,7 +161,7 @@ namespace Sce.PlayStation.Core.Graphics
 		}
 	}
 
-	public class GraphicsContext : IDisposable
+	public class GraphicsContext
 	{
 		public readonly List<DrawCall> DrawCalls = new List<DrawCall>();
 		public int[] Scissor = new int[4];
@@ -239,10 +235,6 @@ namespace Sce.PlayStation.Core.Graphics
 				Array.Copy(VertexBuffer.streams[s], call.streams[s], call.streams[s].Length);
 			}
 			DrawCalls.Add(call);
-		}
-
-		public void Dispose()
-		{
 		}
 	}
 }
