@@ -511,7 +511,7 @@ namespace iGraphics
 		}
 		protected override void OnDrawString0(string str, int offset, int length, int x, int y, int pictoColor)
 		{
-			Texture2D texture = (Texture2D)fonts[fontSize].CreateStringTexture(str, colorf.R, colorf.G, colorf.B, colorf.A);
+			Texture2D texture = (Texture2D)fonts[fontSize].CreateStringTexture(str.Substring(offset, length), colorf.R, colorf.G, colorf.B, colorf.A);
 			DrawTextrue(texture, x, y - fonts[fontSize].GetAscent(), 0, 0, texture.Width, texture.Height , Rectangle.Identity,true, 1.0f, 1.0f, 1.0f, 1.0f);
 
 		}
@@ -1224,19 +1224,19 @@ namespace iGraphics
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
 					item3[icount3].pindex = pcount3;
 				}
-				if ((attr & 0x40) != 0)
+				if ((attr & 0x60) == 0x40)
 				{
 					item3[icount3].blendMode = BlendFuncMode.Add;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
 					item3[icount3].blendDst = BlendFuncFactor.One;
 				}
-				else if ((attr & 0x20) != 0)
+				else if ((attr & 0x60) == 0x20)
 				{
 					item3[icount3].blendMode = BlendFuncMode.Add;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
 					item3[icount3].blendDst = BlendFuncFactor.OneMinusSrcAlpha;
 				}
-				else if ((attr & 0x60) != 0)
+				else if ((attr & 0x60) == 0x60)
 				{
 					item3[icount3].blendMode = BlendFuncMode.ReverseSubtract;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
@@ -1300,19 +1300,19 @@ namespace iGraphics
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
 					item3[icount3].pindex = pcount3;
 				}
-				if ((attr & 0x40) != 0)
+				if ((attr & 0x60) == 0x40)
 				{
 					item3[icount3].blendMode = BlendFuncMode.Add;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
 					item3[icount3].blendDst = BlendFuncFactor.One;
 				}
-				else if ((attr & 0x20) != 0)
+				else if ((attr & 0x60) == 0x20)
 				{
 					item3[icount3].blendMode = BlendFuncMode.Add;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
 					item3[icount3].blendDst = BlendFuncFactor.OneMinusSrcAlpha;
 				}
-				else if ((attr & 0x60) != 0)
+				else if ((attr & 0x60) == 0x60)
 				{
 					item3[icount3].blendMode = BlendFuncMode.ReverseSubtract;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
@@ -1378,19 +1378,19 @@ namespace iGraphics
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
 					item3[icount3].pindex = pcount3;
 				}
-				if ((attr & 0x40) != 0)
+				if ((attr & 0x60) == 0x40)
 				{
 					item3[icount3].blendMode = BlendFuncMode.Add;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
 					item3[icount3].blendDst = BlendFuncFactor.One;
 				}
-				else if ((attr & 0x20) != 0)
+				else if ((attr & 0x60) == 0x20)
 				{
 					item3[icount3].blendMode = BlendFuncMode.Add;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;
 					item3[icount3].blendDst = BlendFuncFactor.OneMinusSrcAlpha;
 				}
-				else if ((attr & 0x60) != 0)
+				else if ((attr & 0x60) == 0x60)
 				{
 					item3[icount3].blendMode = BlendFuncMode.ReverseSubtract;
 					item3[icount3].blendSrc = BlendFuncFactor.SrcAlpha;

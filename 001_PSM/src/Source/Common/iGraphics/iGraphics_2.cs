@@ -1031,11 +1031,11 @@ namespace iGraphics
 			}
 			if(curFnc0 != 0) oldFnc = command.no;
 
-			if(cmdNo == kDrawString0 || cmdNo == kDrawChars0) {
+			if(cmdNo == kDrawString0 || cmdNo == kDrawChars0 || command.no == kSetLineStyle0) {
 				changed = true;
 				texId = -1;
 			}
-			else if(command.no == kDrawImage0) {
+			else if(command.no == kDrawImage0 || command.no == kDrawImageMatrix0 || command.no == kDrawString1) {
 				if(command.im0 != null && texId != command.im0.ID) {
 					changed = true;
 				}
@@ -1119,7 +1119,7 @@ namespace iGraphics
 							  command.i2, command.i3, command.i4);
 				break;
 			case kDrawString1:
-				texId = 0;
+				texId = command.im0.ID;
 				OnDrawString1(command.im0, command.i0, command.i1, command.i2);
 				break;
 			case kDrawChars0:
