@@ -64,7 +64,7 @@ namespace Sce.PlayStation.Core.Graphics
 		}
 	}
 
-	public class FrameBuffer
+	public class FrameBuffer : IDisposable
 	{
 		public Texture2D ColorTarget { get; private set; }
 
@@ -74,6 +74,10 @@ namespace Sce.PlayStation.Core.Graphics
 		}
 
 		public void SetDepthTarget(Texture2D texture)
+		{
+		}
+
+		public void Dispose()
 		{
 		}
 	}

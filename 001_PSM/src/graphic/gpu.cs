@@ -132,6 +132,11 @@ namespace iGraphics{
 				texture = null;
 			}
 
+			if( frameBuffer != null ){
+				frameBuffer.Dispose();
+				frameBuffer = null;
+			}
+
 			if( uvs != null ){
 				uvs = null;
 			}
@@ -169,7 +174,7 @@ namespace iGraphics{
 					break;
 				}
 				else {
-					if( line.h < h ){
+					if( line.h < h || line.m < w ){
 						result = false;
 						break;
 					}
@@ -248,7 +253,7 @@ namespace iGraphics{
 			int w = (int)( uvs[index].Width * texture.Width );
 			int h = (int)( uvs[index].Height * texture.Height );
 			area += w * h;
-			if( index == (uvCount - 1) ){
+			if( index == (uvCount - 1) && uvs[index].X * texture.Width + w == line.x ){
 				lock( line ){
 					line.x -= w;
 					line.w += w;

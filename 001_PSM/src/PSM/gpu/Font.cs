@@ -88,7 +88,7 @@ namespace iGraphics
 				for(int i = 0; i < kBeginTokn.Length; ++i)
 				{
 					int start = text.IndexOf(kBeginTokn[i]);
-					int end = text.IndexOf(kEndTokn[i]);
+					int end = text.IndexOf(kEndTokn[i], Math.Max(start, 0));
 					if(start >= 0 && end >= 0 && start < end)
 					{
 						string val = text.Substring(start + kBeginTokn[i].Length, end - (start + kBeginTokn[i].Length));

@@ -117,7 +117,7 @@ namespace iGraphics
 
 		public override void Dispose(bool disposing)
 		{
-			m_ctx.ReleaseAtlasTexture(uv, texIndex, uvIndex);
+			m_ctx?.ReleaseAtlasTexture(uv, texIndex, uvIndex);
 			if ( disposing )
 			{
 				this.texture = null;

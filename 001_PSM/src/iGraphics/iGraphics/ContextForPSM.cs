@@ -281,6 +281,8 @@ namespace iGraphics
 			int idx;
 
 			idx = gFigureIndex;
+			if (gFigureIndex >= gFigureArray.Length)
+				Array.Resize(ref gFigureArray, gFigureArray.Length * 2);
 
 			gFigureArray[gFigureIndex] = fig;
 			gFigureIndex++;
@@ -522,7 +524,7 @@ namespace iGraphics
 
 		protected override void OnFillPolygon0(int[] xs, int[] ys, int offset, int count)
 		{
-			if (count < 3)
+			if (count < 3 || pindex >= prim_max)
 				return;
 			primitives[pindex].Mode = DrawMode.TriangleFan;
 			primitives[pindex].First = vindex;
@@ -547,6 +549,8 @@ namespace iGraphics
 		protected override void OnDrawArc0(int x, int y, int width, int height, int startAngle, int arcAngle)
 		{
 			ushort cnt = 0;
+			if (pindex >= prim_max)
+				return;
 			primitives[pindex].Mode = DrawMode.LineStrip;
 			primitives[pindex].First = vindex;
 			texform.texture = m_planeTexture;
@@ -603,7 +607,7 @@ namespace iGraphics
 						rad = endrad;
 						is_end = true;
 					}
-					else if (rad > (2 * Math.PI))
+					else if (rad > (2 * Math.PI) && endrad <= (2 * Math.PI))
 					{
 						rad -= (2 * Math.PI);
 					}
@@ -630,6 +634,8 @@ namespace iGraphics
 		protected override  void OnFillArc0(int x, int y, int width, int height, int startAngle, int arcAngle)
 		{
 			ushort cnt = 0;
+			if (pindex >= prim_max)
+				return;
 			primitives[pindex].Mode = DrawMode.TriangleFan;
 			primitives[pindex].First = vindex;
 			texform.texture = m_planeTexture;
@@ -919,6 +925,11 @@ namespace iGraphics
 		}
 		protected override void OnDrawImageMatrix0(Image img, int[] matrix, int sx, int sy, int width, int height)
 		{
+			if (pindex >= prim_max)
+			{
+				images[imageCount++] = img;
+				return;
+			}
 			primitives[pindex].Mode = DrawMode.TriangleStrip;
 			primitives[pindex].First = vindex;
 			primitives[pindex].Count = 4;
@@ -1090,6 +1101,8 @@ namespace iGraphics
 		{
 			if (item3[icount3].pcount > 0)
 			{
+				if (icount3 + 1 >= item3.Length)
+					return;
 				icount3++;
 				item3[icount3].pindex = pcount3;
 			}
@@ -1151,6 +1164,8 @@ namespace iGraphics
 				{
 					for (int p = 0; p < p_polyDb.Length; p++)
 					{
+						if (pindex >= prim_max)
+							return;
 						primitives[pindex].Mode = DrawMode.TriangleFan;
 						primitives[pindex].First = vindex;
 						primitives[pindex].Count = p_polyDb[p].poly_num;
@@ -1220,6 +1235,8 @@ namespace iGraphics
 			{
 				if (item3[icount3].pcount > 0)
 				{
+					if (icount3 + 1 >= item3.Length)
+						return;
 					icount3++;
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
 					item3[icount3].pindex = pcount3;
@@ -1258,6 +1275,8 @@ namespace iGraphics
 						for (int j = 0; j < length; j++)
 						{
 							int i = offset + j * type * 3;
+							if (pcount3 >= primitives3.Length)
+								break;
 							primitives3[pcount3].Mode = DrawMode.TriangleFan;
 							primitives3[pcount3].First = vindex3;
 							primitives3[pcount3].Count = 4;
@@ -1296,6 +1315,8 @@ namespace iGraphics
 			{
 				if (item3[icount3].pcount > 0)
 				{
+					if (icount3 + 1 >= item3.Length)
+						return;
 					icount3++;
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
 					item3[icount3].pindex = pcount3;
@@ -1335,6 +1356,8 @@ namespace iGraphics
 					{
 						int ti = offset + j * type * 2;
 						int i = offset + j * type * 3;
+						if (pcount3 >= primitives3.Length)
+							break;
 						primitives3[pcount3].Mode = DrawMode.TriangleFan;
 						primitives3[pcount3].First = vindex3;
 						primitives3[pcount3].Count = 4;
@@ -1374,6 +1397,8 @@ namespace iGraphics
 			{
 				if (item3[icount3].pcount > 0)
 				{
+					if (icount3 + 1 >= item3.Length)
+						return;
 					icount3++;
 					item3[icount3].wvp = item3[icount3 - 1].wvp;
 					item3[icount3].pindex = pcount3;
@@ -1413,6 +1438,8 @@ namespace iGraphics
 				case 4 :
 					for (i = 0; i < length; i++) {
 						int curr = i * type * 3;
+						if (pcount3 >= primitives3.Length)
+							break;
 						primitives3[pcount3].Mode = DrawMode.TriangleFan;
 						primitives3[pcount3].First = vindex3;
 						primitives3[pcount3].Count = 4;
@@ -1438,6 +1465,9 @@ namespace iGraphics
 					break;
 				case 5:
 					for (i = 0; i < length; i++) {
+						int curr = i * type;
+						if (pcount3 >= primitives3.Length)
+							break;
 						primitives3[pcount3].Mode = DrawMode.TriangleFan;
 						primitives3[pcount3].First = vindex3;
 						primitives3[pcount3].Count = 4;
@@ -1445,9 +1475,9 @@ namespace iGraphics
 						item3[icount3].pcount++;
 						pcount3++;
 
-						vertexes3[vindex3 * 3] = cmds[0];
-						vertexes3[vindex3 * 3 + 1] = cmds[1];
-						vertexes3[vindex3 * 3 + 2] = cmds[2];
+						vertexes3[vindex3 * 3] = cmds[curr];
+						vertexes3[vindex3 * 3 + 1] = cmds[curr + 1];
+						vertexes3[vindex3 * 3 + 2] = cmds[curr + 2];
 						tcolors3[vindex3 * 4] = 1.0f;
 						tcolors3[vindex3 * 4 + 1] = 1.0f;
 						tcolors3[vindex3 * 4 + 2] = 1.0f;
@@ -1459,9 +1489,9 @@ namespace iGraphics
 						normal3[vindex3 * 3 + 2] = 0;
 						vindex3++;
 
-						vertexes3[vindex3 * 3] = cmds[0] + cmds[3];
-						vertexes3[vindex3 * 3 + 1] = cmds[1];
-						vertexes3[vindex3 * 3 + 2] = cmds[2];
+						vertexes3[vindex3 * 3] = cmds[curr] + cmds[curr + 3];
+						vertexes3[vindex3 * 3 + 1] = cmds[curr + 1];
+						vertexes3[vindex3 * 3 + 2] = cmds[curr + 2];
 						tcolors3[vindex3 * 4] = 1.0f;
 						tcolors3[vindex3 * 4 + 1] = 1.0f;
 						tcolors3[vindex3 * 4 + 2] = 1.0f;
@@ -1473,9 +1503,9 @@ namespace iGraphics
 						normal3[vindex3 * 3 + 2] = 0;
 						vindex3++;
 
-						vertexes3[vindex3 * 3] = cmds[0] + cmds[3];
-						vertexes3[vindex3 * 3 + 1] = cmds[1] + cmds[4];
-						vertexes3[vindex3 * 3 + 2] = cmds[2];
+						vertexes3[vindex3 * 3] = cmds[curr] + cmds[curr + 3];
+						vertexes3[vindex3 * 3 + 1] = cmds[curr + 1] + cmds[curr + 4];
+						vertexes3[vindex3 * 3 + 2] = cmds[curr + 2];
 						tcolors3[vindex3 * 4] = 1.0f;
 						tcolors3[vindex3 * 4 + 1] = 1.0f;
 						tcolors3[vindex3 * 4 + 2] = 1.0f;
@@ -1487,9 +1517,9 @@ namespace iGraphics
 						normal3[vindex3 * 3 + 2] = 0;
 						vindex3++;
 
-						vertexes3[vindex3 * 3] = cmds[0];
-						vertexes3[vindex3 * 3 + 1] = cmds[1] + cmds[4];
-						vertexes3[vindex3 * 3 + 2] = cmds[2];
+						vertexes3[vindex3 * 3] = cmds[curr];
+						vertexes3[vindex3 * 3 + 1] = cmds[curr + 1] + cmds[curr + 4];
+						vertexes3[vindex3 * 3 + 2] = cmds[curr + 2];
 						tcolors3[vindex3 * 4] = 1.0f;
 						tcolors3[vindex3 * 4 + 1] = 1.0f;
 						tcolors3[vindex3 * 4 + 2] = 1.0f;
@@ -1522,9 +1552,9 @@ namespace iGraphics
 			ManifestResourceInfo info = myAssembly.GetManifestResourceInfo(fileName);
 			if (info == null)
 				throw new System.IO.FileNotFoundException("File not found.", fileName);
-			Stream stream = myAssembly.GetManifestResourceStream(fileName);
+			using Stream stream = myAssembly.GetManifestResourceStream(fileName);
 			byte[] data = new byte[stream.Length];
-			stream.Read(data, 0, data.Length);
+			stream.ReadExactly(data, 0, data.Length);
 			ShaderProgram program = new ShaderProgram(data);
 
 			program.SetAttributeBinding(0, "a_Position");
@@ -1541,9 +1571,9 @@ namespace iGraphics
 			ManifestResourceInfo info = myAssembly.GetManifestResourceInfo(fileName);
 			if (info == null)
 				throw new FileNotFoundException("File not found.", fileName);
-			Stream stream = myAssembly.GetManifestResourceStream(fileName);
+			using Stream stream = myAssembly.GetManifestResourceStream(fileName);
 			Byte[] data = new Byte[stream.Length];
-			stream.Read(data, 0, data.Length);
+			stream.ReadExactly(data, 0, data.Length);
 			ShaderProgram program = new ShaderProgram(data);
 			
 			program.SetAttributeBinding(0, "a_Position");

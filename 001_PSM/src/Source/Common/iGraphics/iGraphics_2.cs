@@ -322,7 +322,7 @@ namespace iGraphics
 					}
 				}
 			}
-			regCount -= count;
+			System.Threading.Interlocked.Add(ref regCount, -count);
 		}
 
 		//	SYSTEM
@@ -608,7 +608,8 @@ namespace iGraphics
 			command.no = kFillPolygon0;
 			command.ia0 = xs;
 			command.ia1 = ys;
-			command.i0 = n;
+			command.i0 = 0;
+			command.i1 = n;
 			inIndex = (inIndex + 1) % commands.Length;
 		}
 
@@ -754,7 +755,7 @@ namespace iGraphics
 			startIndex = stackIndex;
 
 			System.Threading.Monitor.Exit(this);
-			regCount++;
+			System.Threading.Interlocked.Increment(ref regCount);
 		}
 
 		/// <summary>
