@@ -18,13 +18,13 @@ namespace iGraphics
 		 */
 
 		//	SYSTEM
-		protected const int kSetEnabled = 0x10001*1;
+		protected const int kSetEnabled = 0x10001;
 		protected const int kSetOrigin0 = 0x28002;
 		protected const int kSetClip0 = 0x40003;
 		protected const int kSetClip1 = 0x40104;
 		protected const int kClipRect0 = 0x81005;
 		protected const int kClearClip0 = 0x81006;
-		protected const int kCopyArea0 = 0x100007*1;
+		protected const int kCopyArea0 = 0x100007;
 
 		//	DEVICE3
 		protected const int kSetFont0 = 0x200008;
@@ -1338,7 +1338,7 @@ namespace iGraphics
 		{
 		}
 
-		protected virtual void OnSetPerspective0(int zNear, int xFar, int angle)
+		protected virtual void OnSetPerspective0(int zNear, int zFar, int angle)
 		{
 		}
 

@@ -143,7 +143,7 @@ namespace iGraphics
 			flips = new int[6];
 			switch (config.displayStyle)
 			{
-				case 1:  // PSM_GC
+				case Config.kDisplayStyleHorizontalRight:  // PSM_GC
 					flips[0] = 5;
 					flips[1] = 2;
 					flips[2] = 1;
@@ -151,7 +151,7 @@ namespace iGraphics
 					flips[4] = 0;
 					flips[5] = 3;
 					break;
-				case 2:  // PSM_TV
+				case Config.kDisplayStyleHorizontalLeft:  // PSM_TV
 					flips[0] = 4;
 					flips[1] = 2;
 					flips[2] = 1;
@@ -585,8 +585,8 @@ namespace iGraphics
 			{
 				cos_val = (float)(width * Math.Cos(rad));
 				sin_val = (float)(height * Math.Sin(rad));
-				vertexes[vindex * 3] = (float)cos_val + center_x;
-				vertexes[vindex * 3 + 1] = (float)sin_val + center_y;
+				vertexes[vindex * 3] = cos_val + center_x;
+				vertexes[vindex * 3 + 1] = sin_val + center_y;
 				texcoords[vindex * 2] = m_planeUv.X;
 				texcoords[vindex * 2 + 1] = m_planeUv.Y;
 				tcolors[vindex * 4] = colorf.R;
@@ -682,8 +682,8 @@ namespace iGraphics
 			{
 				cos_val = (float)(width * Math.Cos(rad));
 				sin_val = (float)(height * Math.Sin(rad));
-				vertexes[vindex * 3] = (float)cos_val + center_x;
-				vertexes[vindex * 3 + 1] = (float)sin_val + center_y;
+				vertexes[vindex * 3] = cos_val + center_x;
+				vertexes[vindex * 3 + 1] = sin_val + center_y;
 				texcoords[vindex * 2] = m_planeUv.X;
 				texcoords[vindex * 2 + 1] = m_planeUv.Y;
 				tcolors[vindex * 4] = colorf.R;
@@ -907,7 +907,7 @@ namespace iGraphics
 				ctx.SetViewport((int)clip2.X, (int)clip2.Y, (int)clip2.Width, (int)clip2.Height);
 				ctx.SetScissor((int)clip2.X, (int)clip2.Y, (int)clip2.Width, (int)clip2.Height);
 
-				projMtx = Matrix4.Ortho(0, (int)clip2.Width, 0, (int)clip2.Height, 0, 1.0f);
+				projMtx = Matrix4.Ortho(0, clip2.Width, 0, clip2.Height, 0, 1.0f);
 				wvp = projMtx * Matrix4.Translation(new Vector3(m_x + vertexOffset, m_y + vertexOffset, 0));
 			}
 			else {

@@ -16,8 +16,7 @@ namespace iGraphics
 
 		public static Font CreateFont(int size)
 		{
-			Font font = new FontForPSM(size);
-			return font;
+			return new FontForPSM(size);
 		}
 
 		public static void DisposeFont(Font font)

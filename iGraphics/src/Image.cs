@@ -15,26 +15,22 @@ namespace iGraphics
 
 		public static Image CreateImage(Context ctx, int id, byte[] bytes, string hash)
 		{		
-			Image image = new ImageForPSM(ctx, id, bytes, hash);
-			return image;
+			return new ImageForPSM(ctx, id, bytes, hash);
 		}
 
 		public static Image CreateImage(Context ctx, int id, int width, int height, int color, string hash)
 		{
-			Image image = new ImageForPSM(ctx, id, width, height, color, hash);
-			return image;
+			return new ImageForPSM(ctx, id, width, height, color, hash);
 		}
 
 		public static Image CreateCharImage(Context ctx, int id, Font font, char c, string hash)
 		{
-			Image image = new ImageForPSM(ctx, id, font, c, hash);
-			return image;
+			return new ImageForPSM(ctx, id, font, c, hash);
 		}
 
 		public static Image CreateTextImage(Context ctx, int id, Font font, string text, string hash)
 		{
-			Image image = new ImageForPSM(ctx, id, font, text, hash);
-			return image;
+			return new ImageForPSM(ctx, id, font, text, hash);
 		}
 
 		public static void CleanGifImage(byte[] bytes)

@@ -87,10 +87,6 @@ namespace iGraphics
 			m_ctx = ctx;
 			int offsetX;
 			int sizeX;
-			float r = 1.0f;
-			float g = 1.0f;
-			float b = 1.0f;
-			float a = 1.0f;
 			text = Font.ScriptCheck(text, out offsetX, out sizeX);
 			Sce.PlayStation.Core.Imaging.Font psPf = ((FontForPSM)ifont).PSFont;
 			this.width = psPf.GetTextWidth(text, 0, text.Length) + offsetX;
@@ -103,7 +99,7 @@ namespace iGraphics
 			);
 			img.DrawText( 
 				text,
-				new ImageColor((int)(r * 255), (int)(g * 255), (int)(b * 255), (int)(a * 255)), 
+				new ImageColor(255, 255, 255, 255),
 				psPf,
 				new ImagePosition(offsetX, 0)
 			);

@@ -82,24 +82,24 @@ namespace iGraphics{
 		internal int uvCount;
 		internal int area;
 
-		#region _ PinnerClass
+		#region InnerClass
 		internal class SearchLine{
 			internal float x;
 			internal float y;
 			internal float w;
 			internal float h;
-			internal float f;
-			internal float m;
-			internal float t;
+			internal float bottom;
+			internal float fullWidth;
+			internal float fullHeight;
 
 			public SearchLine( int width, int height ){
 				x = 0;
 				y = 0;
 				w = width;
 				h = height;
-				f = 0;
-				m = width;
-				t = height;
+				bottom = 0;
+				fullWidth = width;
+				fullHeight = height;
 			}
 		}
 		#endregion
@@ -166,7 +166,7 @@ namespace iGraphics{
 					uv.Y = line.y/th;
 					line.x +=w;
 					line.w -= w;
-					line.f = ( line.f < line.y + h )? line.y + h: line.f;
+					line.bottom = ( line.bottom < line.y + h )? line.y + h: line.bottom;
 					index = uvCount;
 					uvs[uvCount] = uv;
 					uvCount++;
@@ -174,15 +174,15 @@ namespace iGraphics{
 					break;
 				}
 				else {
-					if( line.h < h || line.m < w ){
+					if( line.h < h || line.fullWidth < w ){
 						result = false;
 						break;
 					}
 					else {
 						line.x = 0;
-						line.w = line.m;
-						line.y = line.f;
-						line.h = line.t - line.f;
+						line.w = line.fullWidth;
+						line.y = line.bottom;
+						line.h = line.fullHeight - line.bottom;
 					}
 				}
 			}
@@ -196,7 +196,7 @@ namespace iGraphics{
 			float ny = 1.0f;
 
 			System.Console.WriteLine( "!!!!!Call AddTextureFullRectSearch()!!!!!" );
-			uv = new Rectangle( 0, 0, (float)width/(float)texture.Width, (float)height/(float)texture.Height );
+			uv = new Rectangle( 0, 0, (float)width/texture.Width, (float)height/texture.Height );
 			do{
 				find = false;
 				for( int i = 0; i < uvCount; i++ ){
@@ -330,7 +330,7 @@ namespace iGraphics{
 
 		internal FigureForPSM( Context ctx, byte[] bytes, string hash ) : base( ctx, bytes, hash ){
 			m_ctx = ctx;
-			int i, j, k, l;
+			int i, j, l;
 			CheckTable( bytes, 0, 1, 4 );
 			int bone_num = Get4Byte1Int( bytes, 0 );
 			if( bone_num < 0 || bone_num > ( bytes.Length - 20 ) / 4 ){
@@ -433,22 +433,17 @@ namespace iGraphics{
 		}
 
 		internal int Get4Byte1Int( byte[] ba, int ofs ){
-			int results = ba[ofs] + (ba[ofs+1] << 8) + (ba[ofs+2] << 16) + (ba[ofs+3] << 24);
-			return results;
+			return ba[ofs] + (ba[ofs+1] << 8) + (ba[ofs+2] << 16) + (ba[ofs+3] << 24);
 		}
 		internal float Get4Byte1Float( byte[] ba, int ofs ){
-			float results = ba[ofs] + (ba[ofs+1] << 8) + (ba[ofs+2] << 16) + (ba[ofs+3] << 24);
-			return results;
+			return ba[ofs] + (ba[ofs+1] << 8) + (ba[ofs+2] << 16) + (ba[ofs+3] << 24);
 		}
 		internal short Get2Byte1Short( byte[] ba, int ofs ){
-			short results = (short)(ba[ofs] + (ba[ofs+1] << 8));
-			return results;
+			return (short)(ba[ofs] + (ba[ofs+1] << 8));
 		}
 
 		public int GetBoneNum(){
-			int results = 0;
-			results = bone_tbl.Length;
-			return results;
+			return bone_tbl.Length;
 		} // GetBoneNum();
 
 		public FigureForPSM.PolyData[] GetBonePolyData( int no ){
