@@ -411,29 +411,29 @@ namespace iAppli
 			}
 		}
 		
-		public static int a_a(int i1, int j1, JavaObject K_jobj, Environment env) {
-			if (i1 > 13 || 0 > i1 || j1 > 12 || 0 > j1) {
-				if (i1 > 13) {
-					i1 = 13;
+		public static int a_a(int column, int row, JavaObject board, Environment env) {
+			if (column > 13 || 0 > column || row > 12 || 0 > row) {
+				if (column > 13) {
+					column = 13;
 				}
-				else if (0 > i1) {
-					i1 = 0;
+				else if (0 > column) {
+					column = 0;
 				}
-				if (j1 > 12) {
-					j1 = 12;
+				if (row > 12) {
+					row = 12;
 				}
-				else if (0 > j1) {
-					j1 = 0;
+				else if (0 > row) {
+					row = 0;
 				}
 			}
 			
-			Object[] rows = K_jobj.fields[2].GetObjectArray();
+			Object[] rows = board.fields[2].GetObjectArray();
 			
 			Int32[][] grid = new Int32[rows.Length][];
 			for(int i3 = 0; i3 < rows.Length; i3++){
 				grid[i3] = (Int32[])rows[i3];
 			}
-		    return grid[j1][i1];
+		    return grid[row][column];
 		}		
 		
 		
@@ -448,9 +448,9 @@ namespace iAppli
 			{
 				Int32 soundIndex = env.DataStack.PopInt();
 				Int32 channel = env.DataStack.PopInt();
-		    	JavaObject K_jobj_E22_jateisiki = env.DataStack.Pop() as JavaObject;
+		    	JavaObject owner = env.DataStack.Pop() as JavaObject;
 			    
-			    Object[] soundObjects = K_jobj_E22_jateisiki.jc.static_fields[64].GetObjectArray();
+			    Object[] soundObjects = owner.jc.static_fields[64].GetObjectArray();
 				 
 				JavaObject[] sounds = new JavaObject[soundObjects.Length];
 				 for (int i5 = 0; i5 < soundObjects.Length; i5++) {
@@ -458,41 +458,41 @@ namespace iAppli
 				 }
 				 
 				
-				Byte[] playing = K_jobj_E22_jateisiki.jc.static_fields[65].GetByteArray();
-				Int32[] trackIds = K_jobj_E22_jateisiki.jc.static_fields[67].GetIntArray();
-				Byte[] looping = K_jobj_E22_jateisiki.jc.static_fields[68].GetByteArray();
-				Byte[] loopFlags = K_jobj_E22_jateisiki.jc.static_fields[14].GetByteArray();
-				Int32 volume = K_jobj_E22_jateisiki.jc.static_fields[66].GetInt();
+				Byte[] playing = owner.jc.static_fields[65].GetByteArray();
+				Int32[] trackIds = owner.jc.static_fields[67].GetIntArray();
+				Byte[] looping = owner.jc.static_fields[68].GetByteArray();
+				Byte[] loopFlags = owner.jc.static_fields[14].GetByteArray();
+				Int32 volume = owner.jc.static_fields[66].GetInt();
 				
-				Object[] playerObjects = K_jobj_E22_jateisiki.jc.static_fields[63].GetObjectArray();
+				Object[] playerObjects = owner.jc.static_fields[63].GetObjectArray();
 				
-				JavaObject[] value = new JavaObject[playerObjects.Length];
+				JavaObject[] players = new JavaObject[playerObjects.Length];
 				for (int i = 0; i < playerObjects.Length; i++) {
-					value[i] = playerObjects[i] as JavaObject;
+					players[i] = playerObjects[i] as JavaObject;
 				}
 				
 				if(soundIndex < 0){
 					if(channel != 0){
 						if (playing[0] != 0) {
-				    		env.DataStack.Push(value[0]);
-				    		env.ExecuteFromNative(value[0].jc.methods[22]);
+				    		env.DataStack.Push(players[0]);
+				    		env.ExecuteFromNative(players[0].jc.methods[22]);
 				    		playing[0] = 0;
 				    		trackIds[0] = -1;
 				    		looping[0] = 0;
-				    		K_jobj_E22_jateisiki.jc.static_fields[65].SetByteArray(playing);
-				    		K_jobj_E22_jateisiki.jc.static_fields[67].SetIntArray(trackIds);
-				    		K_jobj_E22_jateisiki.jc.static_fields[68].SetByteArray(looping);
+				    		owner.jc.static_fields[65].SetByteArray(playing);
+				    		owner.jc.static_fields[67].SetIntArray(trackIds);
+				    		owner.jc.static_fields[68].SetByteArray(looping);
 				  		} 
 					}else{
 						if (playing[1] != 0) {
-				    		env.DataStack.Push(value[1]);
-				    		env.ExecuteFromNative(value[1].jc.methods[22]);
+				    		env.DataStack.Push(players[1]);
+				    		env.ExecuteFromNative(players[1].jc.methods[22]);
 				    		playing[1] = 0;
 				    		trackIds[1] = -1;
 				    		looping[1] = 0;
-				    		K_jobj_E22_jateisiki.jc.static_fields[65].SetByteArray(playing);
-				    		K_jobj_E22_jateisiki.jc.static_fields[67].SetIntArray(trackIds);
-				    		K_jobj_E22_jateisiki.jc.static_fields[68].SetByteArray(looping);
+				    		owner.jc.static_fields[65].SetByteArray(playing);
+				    		owner.jc.static_fields[67].SetIntArray(trackIds);
+				    		owner.jc.static_fields[68].SetByteArray(looping);
 				  		} 
 					}
 					return;	
@@ -500,47 +500,47 @@ namespace iAppli
 				
 				if(channel != 0){
 					if (playing[0] != 0) {
-			    		env.DataStack.Push(value[0]);
-			    		env.ExecuteFromNative(value[0].jc.methods[22]);
+			    		env.DataStack.Push(players[0]);
+			    		env.ExecuteFromNative(players[0].jc.methods[22]);
 			   		}
-			   		env.DataStack.Push(value[0]);
+			   		env.DataStack.Push(players[0]);
 			   		env.DataStack.Push(sounds[soundIndex]);
-			   		env.ExecuteFromNative(value[0].jc.methods[21]);
-			  		env.DataStack.Push(value[0]);
+			   		env.ExecuteFromNative(players[0].jc.methods[21]);
+			  		env.DataStack.Push(players[0]);
 			  		env.DataStack.Push(4);
 			  		env.DataStack.Push(volume);
-			  		env.ExecuteFromNative(value[0].jc.methods[17]);
-			  		env.DataStack.Push(value[0]);
-			  		env.ExecuteFromNative(value[0].jc.methods[16]);
+			  		env.ExecuteFromNative(players[0].jc.methods[17]);
+			  		env.DataStack.Push(players[0]);
+			  		env.ExecuteFromNative(players[0].jc.methods[16]);
 			  		playing[0] = 1;
 			  		looping[0] = loopFlags[soundIndex];
 			  		
 			  		trackIds[0] = soundIndex;
-			  		K_jobj_E22_jateisiki.jc.static_fields[65].SetByteArray(playing);
-			  		K_jobj_E22_jateisiki.jc.static_fields[67].SetIntArray(trackIds);
-			  		K_jobj_E22_jateisiki.jc.static_fields[68].SetByteArray(looping);
+			  		owner.jc.static_fields[65].SetByteArray(playing);
+			  		owner.jc.static_fields[67].SetIntArray(trackIds);
+			  		owner.jc.static_fields[68].SetByteArray(looping);
 				}else{
 					if (volume != 0) {
 						if (playing[1] != 0) {
-				  			env.DataStack.Push(value[1]);
-				  			env.ExecuteFromNative(value[1].jc.methods[22]);
+				  			env.DataStack.Push(players[1]);
+				  			env.ExecuteFromNative(players[1].jc.methods[22]);
 						}
-						env.DataStack.Push(value[1]);
+						env.DataStack.Push(players[1]);
 						env.DataStack.Push(sounds[soundIndex]);
-						env.ExecuteFromNative(value[1].jc.methods[21]);
-						env.DataStack.Push(value[1]);
+						env.ExecuteFromNative(players[1].jc.methods[21]);
+						env.DataStack.Push(players[1]);
 						env.DataStack.Push(4);
 						env.DataStack.Push(volume);
-						env.ExecuteFromNative(value[1].jc.methods[17]);
-						env.DataStack.Push(value[1]);
-						env.ExecuteFromNative(value[1].jc.methods[16]);
+						env.ExecuteFromNative(players[1].jc.methods[17]);
+						env.DataStack.Push(players[1]);
+						env.ExecuteFromNative(players[1].jc.methods[16]);
 						playing[1] = 1;
 						looping[1] = loopFlags[soundIndex];
 						
 						trackIds[1] = soundIndex;
-						K_jobj_E22_jateisiki.jc.static_fields[65].SetByteArray(playing);
-						K_jobj_E22_jateisiki.jc.static_fields[67].SetIntArray(trackIds);
-						K_jobj_E22_jateisiki.jc.static_fields[68].SetByteArray(looping);
+						owner.jc.static_fields[65].SetByteArray(playing);
+						owner.jc.static_fields[67].SetIntArray(trackIds);
+						owner.jc.static_fields[68].SetByteArray(looping);
 					}
 				}
 				
