@@ -584,8 +584,8 @@ namespace iAppli
 					AE[i] = AE_sprite[i] as JavaObject;
 				}
 				
-				Object nO = parent.jc.static_fields[70].GetObject();
-				JavaObject jtxt = nO as JavaObject;
+				Object fontObject = parent.jc.static_fields[70].GetObject();
+				JavaObject font = fontObject as JavaObject;
 				
 				Int32[] eringyaimg = parent.jc.static_fields[10].GetIntArray();
 				
@@ -594,9 +594,9 @@ namespace iAppli
 				env.DataStack.Push(S_jobj);
 		        env.DataStack.Push(BB_board[D_idx][E_idx]);
 		        env.ExecuteFromNative(S_jobj.jc.methods[12]);
-		        int Card_B = S_jobj.fields[3].GetInt();
-				int Card_C = S_jobj.fields[4].GetInt();
-				Object Card_Index = S_jobj.fields[1].GetObject();
+		        int myBest = S_jobj.fields[3].GetInt();
+				int appearCount = S_jobj.fields[4].GetInt();
+				Object stageName = S_jobj.fields[1].GetObject();
 				
 				env.DataStack.Push(parent);
 				env.DataStack.Push(10);
@@ -607,42 +607,38 @@ namespace iAppli
 				
 				
 				/* 岩を動かした数と出現数を比較して桁数調整 */
-				Int32 Y = S_jobj.fields[3].GetInt();
-		        Int32 Z_myzz = NT_ansmove[BB_board[D_idx][E_idx]];
-	        	Int32 z10_ = 0;
-	        	for (; z10_ < 4; z10_++) {
-			       	if (Y / 10 == 0) {
+				Int32 myBestDigits = S_jobj.fields[3].GetInt();
+		        Int32 webBestDigits = NT_ansmove[BB_board[D_idx][E_idx]];
+	        	Int32 digits = 0;
+	        	for (; digits < 4; digits++) {
+			       	if (myBestDigits / 10 == 0) {
 			               break;
 			       	}
-			       	Y /= 10;
+			       	myBestDigits /= 10;
 			    }
-			    Y = z10_ + 1;
-			    z10_ = 0;
-			    for (; z10_ < 4;z10_++) {
-			    	if (Z_myzz / 10 == 0) {
+			    myBestDigits = digits + 1;
+			    digits = 0;
+			    for (; digits < 4;digits++) {
+			    	if (webBestDigits / 10 == 0) {
 			        	break;
 			    	}
-			    	Z_myzz /= 10;
+			    	webBestDigits /= 10;
 			    }
-			    Z_myzz = z10_ + 1;
+			    webBestDigits = digits + 1;
 
 		    	env.DataStack.Push(P);
 		    	env.DataStack.Push(-16777216);
 		    	env.ExecuteFromNative(P.jc.methods[34]);
 		    	
-		    	JavaObject TMP = Card_Index as JavaObject;
+		    	JavaObject TMP = stageName as JavaObject;
 		    	
 		    	String c = (new String(TMP.fields[0].GetCharArray())).Trim();
-		    	int u = hashCode(c);
+		    	int hash = hashCode(c);
 		    	
 		    	TMP = new JavaObject(env.vm.StringClass, c);
-		    	char[] d = TMP.fields[0].GetCharArray();
-		    	byte[] e = new byte[d.Length];
-		    	for(int f = 0; f < d.Length; f++){
-		    		e[f] = (byte)d[f];
-		    	}
+		    	char[] nameChars = TMP.fields[0].GetCharArray();
 		    	
-		    	switch(u){
+		    	switch(hash){
 		    		case 164623775:    c = "1人でます"; break;
 		    		case -1410110041:  c = "9人でます"; break;
 		    		case 680868628:    c = "あがっていくのです"; break;
@@ -761,11 +757,11 @@ namespace iAppli
 		    	
 		    	env.DataStack.Push(P);
 		    	env.DataStack.Push(TMP);
-		    	env.DataStack.Push(120 - ((e.Length >> 1) * G_xofs >> 1));
+		    	env.DataStack.Push(120 - ((nameChars.Length >> 1) * G_xofs >> 1));
 		    	env.DataStack.Push(118);
 		    	env.ExecuteFromNative(P.jc.methods[19]); /* drawString */
 				
-				c = "出現数：" + Card_C;
+				c = "出現数：" + appearCount;
 					    	
 				TMP = new JavaObject(env.vm.StringClass, c);
 				
@@ -789,25 +785,25 @@ namespace iAppli
 				
 				TMP = new JavaObject(env.vm.StringClass, c);
 				
-				env.DataStack.Push(jtxt);
+				env.DataStack.Push(font);
 		    	env.DataStack.Push(TMP);
-		    	env.ExecuteFromNative(jtxt.jc.methods[20]); /* length */
-		    	int title = env.DataStack.PopInt();
+		    	env.ExecuteFromNative(font.jc.methods[20]); /* length */
+		    	int labelWidth = env.DataStack.PopInt();
 				
 				
 				c = "0";
 				
 				TMP = new JavaObject(env.vm.StringClass, c);
-				env.DataStack.Push(jtxt); 
+				env.DataStack.Push(font); 
 		    	env.DataStack.Push(TMP);
-		    	env.ExecuteFromNative(jtxt.jc.methods[20]); /* length */
-		    	int num = env.DataStack.PopInt();
+		    	env.ExecuteFromNative(font.jc.methods[20]); /* length */
+		    	int digitWidth = env.DataStack.PopInt();
 
-				int x = 140 + title + num * (4 - Y);
+				int x = 140 + labelWidth + digitWidth * (4 - myBestDigits);
 				
 
 				
-				c = Card_B + "p";
+				c = myBest + "p";
 				
 				TMP = new JavaObject(env.vm.StringClass, c);
 				env.DataStack.Push(P); 
@@ -830,20 +826,20 @@ namespace iAppli
 				
 				TMP = new JavaObject(env.vm.StringClass, c);
 				
-				env.DataStack.Push(jtxt);
+				env.DataStack.Push(font);
 		    	env.DataStack.Push(TMP);
-		    	env.ExecuteFromNative(jtxt.jc.methods[20]); /* length */
-		    	title = env.DataStack.PopInt();
+		    	env.ExecuteFromNative(font.jc.methods[20]); /* length */
+		    	labelWidth = env.DataStack.PopInt();
 				
 				c = "0";
 				
 				TMP = new JavaObject(env.vm.StringClass, c);
-				env.DataStack.Push(jtxt); 
+				env.DataStack.Push(font); 
 		    	env.DataStack.Push(TMP);
-		    	env.ExecuteFromNative(jtxt.jc.methods[20]); /* length */
-		    	num = env.DataStack.PopInt();
+		    	env.ExecuteFromNative(font.jc.methods[20]); /* length */
+		    	digitWidth = env.DataStack.PopInt();
 
-				x = 140 + title + num * (4 - Z_myzz);
+				x = 140 + labelWidth + digitWidth * (4 - webBestDigits);
 				
 				c = NT_ansmove[BB_board[D_idx][E_idx]] + "p";
 				
@@ -867,16 +863,16 @@ namespace iAppli
 				
 
 				/* BGイノチウム */
-		    	for (int A_x = 0;A_x < 12;A_x++) {
-			        for (int B_y = 0;B_y < 13;B_y++) {
-			            int q = a_a(B_y+1, A_x+1, S_jobj, env);
-			            if(q != 1){
+		    	for (int row = 0;row < 12;row++) {
+			        for (int column = 0;column < 13;column++) {
+			            int cell = a_a(column+1, row+1, S_jobj, env);
+			            if(cell != 1){
 			            	env.DataStack.Push(P);
 					    	env.DataStack.Push(AE[10]);
-					    	env.DataStack.Push(B_y*10+15);
-					    	env.DataStack.Push(A_x*10+G_yofs+125);
-					    	env.DataStack.Push(eringyaimg[q]%6*10);
-					    	env.DataStack.Push(eringyaimg[q]/6*10);
+					    	env.DataStack.Push(column*10+15);
+					    	env.DataStack.Push(row*10+G_yofs+125);
+					    	env.DataStack.Push(eringyaimg[cell]%6*10);
+					    	env.DataStack.Push(eringyaimg[cell]/6*10);
 					    	env.DataStack.Push(10);
 					    	env.DataStack.Push(10);
 					    	env.ExecuteFromNative(P.jc.methods[31]); /* drawImage */
