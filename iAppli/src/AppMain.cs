@@ -68,7 +68,7 @@ namespace iAppli
 				
 				info[0].DrawSkip = false;
 				info[0].AnalogKeyLeftPulsUse = true;
-				info[0].GraphicsConfig = new iGraphics.Config(16384, 1024, 2048, 2048, 1, 2048, 2048, 0.4f, 0, false, 0, 0, 0, 0.4f);
+				info[0].GraphicsConfig = new iGraphics.Config(16384, 1024, 2048, 2048, 1, 2048, 2048, 0.4f, Config.kDisplayStyleVertical, false, 0, 0, 0, 0.4f);
 				
 				info[1] = new AppInfo();
 				info[1].ApplicationTokn	 = null;
@@ -202,10 +202,10 @@ namespace iAppli
 		private static ProxyHttpPostCallback EringyaApplicationHttpPaths(System.Collections.Generic.Dictionary<string, string> https)
 		{
 			https.Add("games.example/i/appli/epdx/app/rank.cgi","post:");
-			return ProxyHttpPost1;
+			return EringyaProxyHttpPost;
 		}
 		
-		private static byte[] ProxyHttpPost1(Environment env, string url, System.Collections.Hashtable query) {
+		private static byte[] EringyaProxyHttpPost(Environment env, string url, System.Collections.Hashtable query) {
 
 			byte[] data = null;
 		
@@ -284,20 +284,20 @@ namespace iAppli
 			https.Add("localhost/cgi/rank.cgi?uid=NULLGWDOCOMO&mode=view1","post:");
 			https.Add("localhost/cgi/rank.cgi?uid=NULLGWDOCOMO&mode=view2","post:");
 			https.Add("localhost/cgi/rank.cgi","post:");
-			return ProxyHttpPost2;
+			return PoittoProxyHttpPost;
 		}
 		
-		private static byte[] ProxyHttpPost2(Environment env, string url, System.Collections.Hashtable query) {
+		private static byte[] PoittoProxyHttpPost(Environment env, string url, System.Collections.Hashtable query) {
 			return ProxyHttpPost(env, url, query);
 		}
 		
 		private static ProxyHttpPostCallback JigokuApplicationHttpPaths(System.Collections.Generic.Dictionary<string, string> https)
 		{
 			https.Add("localhost/rank.cgi","post:");
-			return ProxyHttpPost3;
+			return JigokuProxyHttpPost;
 		}
 		
-		private static byte[] ProxyHttpPost3(Environment env, string url, System.Collections.Hashtable query) {
+		private static byte[] JigokuProxyHttpPost(Environment env, string url, System.Collections.Hashtable query) {
 			
 			byte[] data;
 			int pos = 0;
@@ -341,7 +341,7 @@ namespace iAppli
 	
 	private sealed class b_mediaAction : Method
 	{
-		public  b_mediaAction () : base((ushort)17)
+		public  b_mediaAction () : base(17)
 		{
 			this.parameters_real_size = this.parameters_size = 4;
 		}
@@ -395,7 +395,7 @@ namespace iAppli
 	
 		private sealed class _a_a : Method
 		{
-			public  _a_a () : base((ushort)17)
+			public  _a_a () : base(17)
 			{
 				this.parameters_real_size = this.parameters_size = 3;
 			}
@@ -439,7 +439,7 @@ namespace iAppli
 		
 		private sealed class b_a : Method
 		{
-			public  b_a () : base((ushort)17)
+			public  b_a () : base(17)
 			{
 				this.parameters_real_size = this.parameters_size = 3;
 			}
@@ -549,7 +549,7 @@ namespace iAppli
 		
 		private sealed class b_o : Method
 		{
-			public  b_o () : base((ushort)2)
+			public  b_o () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 0;
 			}
@@ -888,7 +888,7 @@ namespace iAppli
 	
 		private sealed class b_r : Method
 		{
-			public  b_r () : base((ushort)10)
+			public  b_r () : base(10)
 			{
 				this.parameters_real_size = this.parameters_size = 0;
 			}
@@ -905,13 +905,13 @@ namespace iAppli
 				}
 				Byte[] AC_rare = env.current.method.jc.static_fields[16].GetByteArray();
 				
-				Int32 supesial = 0;
+				Int32 newlyMarked = 0;
 				Object[] QX_mes = env.current.method.jc.static_fields[18].GetObjectArray();
 				Object[] EB_selecttxt = env.current.method.jc.static_fields[19].GetObjectArray();
 				
 				for (int j = 0; j < 5; j++) {
 					   if (HT_score[j] > (J_board[j].Length * 6) / 10 && j != 5 && AC_rare[j+1] != 1) {
-					       supesial = 1;
+					       newlyMarked = 1;
 					       AC_rare[j+1] = 1;
 					   }
 				}
@@ -920,7 +920,7 @@ namespace iAppli
 				JavaObject[] JC_mesS;
 				String[] stringst;
 				
-				char[] spacestring = " ".ToCharArray();
+				char[] text = " ".ToCharArray();
 				
 				JavaObject mes = QX_mes[0] as JavaObject;
 				Int32 mesn = mes.fields[2].GetInt();
@@ -933,14 +933,8 @@ namespace iAppli
 	    	        	stringst[i] = new String( JC_mesS[i].fields[0].GetCharArray());
 	    	        	int hash = hashCode(stringst[i]);
 						
-						char[] d = JC_mesS[i].fields[0].GetCharArray();
-				    	byte[] e = new byte[d.Length];
-				    	for(int f = 0; f < d.Length; f++){
-				    		e[f] = (byte)d[f];
-				    	}
-						
-						spacestring = GetMessageText(hash, spacestring);
-						stringst[i] = new String(spacestring);
+						text = GetMessageText(hash, text);
+						stringst[i] = new String(text);
 						JC_mesS[i] = new JavaObject(env.vm.StringClass, stringst[i]);
 			    	}
 					env.current.method.jc.static_fields[18].SetObjectArray(JC_mesS);
@@ -951,21 +945,15 @@ namespace iAppli
 		    	        	JC_mesS[i] = EB_selecttxt[i] as JavaObject;
 		    	        	stringst[i] = new String( JC_mesS[i].fields[0].GetCharArray());
 		    	        	int hash = hashCode(stringst[i]);
-						
-						char[] d = JC_mesS[i].fields[0].GetCharArray();
-				    	byte[] e = new byte[d.Length];
-				    	for(int f = 0; f < d.Length; f++){
-				    		e[f] = (byte)d[f];
-				    	}
 				    	
-				    	spacestring = GetMessageText(hash, spacestring);
-				    	stringst[i] = new String(spacestring);
+				    	text = GetMessageText(hash, text);
+				    	stringst[i] = new String(text);
 				    	JC_mesS[i] = new JavaObject(env.vm.StringClass, stringst[i]);
 			    	}
 			    	env.current.method.jc.static_fields[19].SetObjectArray(JC_mesS);
 				}
 					
-				env.DataStack.Push(supesial);
+				env.DataStack.Push(newlyMarked);
 			}
 		}
 		
@@ -1092,7 +1080,7 @@ namespace iAppli
 		
 		private sealed class SortObject : Method
 		{
-			public  SortObject () : base((ushort)2) 
+			public  SortObject () : base(2) 
 			{
 				this.parameters_real_size = this.parameters_size = 1;
 			}
@@ -1315,7 +1303,7 @@ namespace iAppli
     		
     		private sealed class CollsionPlayer : Method
 		{
-			public  CollsionPlayer () : base((ushort)2)
+			public  CollsionPlayer () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 3;
 			}
@@ -1436,7 +1424,7 @@ namespace iAppli
 		
 		private sealed class DrawObject : Method
 		{
-			public  DrawObject () : base((ushort)2)
+			public  DrawObject () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 2;
 			}
@@ -1468,7 +1456,7 @@ namespace iAppli
 		
 		private sealed class C_addElement : Method
 		{
-			public  C_addElement () : base((ushort)2)
+			public  C_addElement () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 3;
 			
@@ -1487,7 +1475,7 @@ namespace iAppli
 		
 		private sealed class GetTrap : Method
 		{
-			public  GetTrap () : base((ushort)2)
+			public  GetTrap () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 3;
 			}
@@ -1519,7 +1507,7 @@ namespace iAppli
 		
 		private sealed class Z_I : Method
 		{
-			public  Z_I () : base((ushort)1)
+			public  Z_I () : base(1)
 			{
 				this.parameters_real_size = this.parameters_size = 4;
 			}
@@ -1558,7 +1546,7 @@ namespace iAppli
 		
 		private sealed class Z_use : Method
 		{
-			public  Z_use () : base((ushort)2)
+			public  Z_use () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 1;
 			}
