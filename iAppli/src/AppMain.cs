@@ -330,8 +330,8 @@ namespace iAppli
 		
 		private static bool JigokuApplicationOverrideMethods(System.Collections.Generic.Dictionary<string, Method> natives)
 		{
-			natives.Add("GameClass/CGame.ReadStringFile()V", new Z_use());
-			natives.Add("GameClass/CGame.setSoftKeyLeft(Ljava/lang/String;ZZ)V", new Z_I());
+			natives.Add("GameClass/CGame.ReadStringFile()V", new ReadStringFile());
+			natives.Add("GameClass/CGame.setSoftKeyLeft(Ljava/lang/String;ZZ)V", new SetSoftKeyLeft());
 			natives.Add("GameState/CScene.GetTrap(II)I", new GetTrap());
 			natives.Add("GameState/CGameScene.SortObject()V", new SortObject());
 			natives.Add("GameState/CGameScene.DrawObject(Lcom/nttdocomo/ui/Graphics;)V", new DrawObject());
@@ -1107,15 +1107,13 @@ namespace iAppli
 				      int i = j-h;  
 				      for (; i >= 0;) {  
 				      	
-				      	int g_obYat = GetSortPosY(tst[i]);
-				          int g_obYaP = GetSortPosY(tst[i + h]);
+				      	int y = GetSortPosY(tst[i]);
+				          int nextY = GetSortPosY(tst[i + h]);
+
+				          int x = GetSortPosX(tst[i]);
+				          int nextX = GetSortPosX(tst[i + h]);
 				          
-				          int yat = g_obYat;
-				          int yap = g_obYaP;
-				          int xon = GetSortPosX(tst[i]);
-				          int xap = GetSortPosX(tst[i + h]);
-				          
-				          if (g_obYat < g_obYaP || (yat == yap && xon > xap)) {
+				          if (y < nextY || (y == nextY && x > nextX)) {
 				          	break;
 				          }
 				          order_tmp = tst[i];
@@ -1355,9 +1353,9 @@ namespace iAppli
 			        	cO_outX = tmp.fields[16].GetObjectArray();
 			        	aL =  cO_outX as Int32[][];
 			                		
-						int kori = 55;
-	        			int kax = ((posX - i)*(posX - i) + (posY - j)*(posY - j));
-						if (kax <= kori*kori){						
+						int reach = 55;
+	        			int distanceSquared = ((posX - i)*(posX - i) + (posY - j)*(posY - j));
+						if (distanceSquared <= reach*reach){						
 						int cardcn = tmp.fields[3].GetInt();
 						
 						for (corner = 0; corner < 4; corner++) {
@@ -1486,7 +1484,7 @@ namespace iAppli
 				Int32 step = env.DataStack.PopInt();
 			    JavaObject scene = env.DataStack.Pop() as JavaObject;
 			    
-			    Object[] aO_line = scene.jc.super.static_fields[48].GetObjectArray();
+			    Object[] trapLines = scene.jc.super.static_fields[48].GetObjectArray();
 			    System.Console.WriteLine("line:"+line+" step:"+step);
 			    
 			    if(line < 0){
@@ -1497,17 +1495,17 @@ namespace iAppli
 			    	
 			   	}
     
-			     char[] empty = aO_line[line] as char[];
+			     char[] lineChars = trapLines[line] as char[];
 			    
-			    char aC_step;
-			    aC_step = empty[step];
-			    env.DataStack.Push(aC_step);
+			    char trap;
+			    trap = lineChars[step];
+			    env.DataStack.Push(trap);
 			}
 		}
 		
-		private sealed class Z_I : Method
+		private sealed class SetSoftKeyLeft : Method
 		{
-			public  Z_I () : base(1)
+			public  SetSoftKeyLeft () : base(1)
 			{
 				this.parameters_real_size = this.parameters_size = 4;
 			}
@@ -1517,36 +1515,34 @@ namespace iAppli
 				Int32 flagB = env.DataStack.PopInt();
 				Int32 flagA = env.DataStack.PopInt();
 			    JavaObject label = env.DataStack.Pop() as JavaObject;
-			   String S_3 = label != null ? new String(label.fields[0].GetCharArray() ) : null;
+			   String labelText = label != null ? new String(label.fields[0].GetCharArray() ) : null;
 			   
-			   JavaObject Q_02 = env.DataStack.Pop() as JavaObject;
+			   JavaObject game = env.DataStack.Pop() as JavaObject;
 		
-				string string_24_5;
-				JavaObject string_24_6;
+				JavaObject labelString;
 		
 				if (flagA == 1 && flagB != 1) {
-					Byte[] byte_133 = Q_02.jc.static_fields[320].GetByteArray();
-					Byte[] byte_134 = Q_02.jc.static_fields[321].GetByteArray();
+					Byte[] byte_133 = game.jc.static_fields[320].GetByteArray();
+					Byte[] byte_134 = game.jc.static_fields[321].GetByteArray();
 					byte_133[4] = 1;
 					byte_134[4] = 1;
-					Q_02.jc.static_fields[320].SetByteArray(byte_133);
-					Q_02.jc.static_fields[321].SetByteArray(byte_134);
+					game.jc.static_fields[320].SetByteArray(byte_133);
+					game.jc.static_fields[321].SetByteArray(byte_134);
 				}
-				if (flagA == 1 && S_3 != null) {
-					string_24_5 = S_3;
-					string_24_6 = new JavaObject(env.vm.StringClass, string_24_5);
-					Q_02.jc.static_fields[12].SetObject(string_24_6);
+				if (flagA == 1 && labelText != null) {
+					labelString = new JavaObject(env.vm.StringClass, labelText);
+					game.jc.static_fields[12].SetObject(labelString);
 				} else if (flagA != 1) {
-					string_24_6 = null;
-					Q_02.jc.static_fields[12].SetObject(string_24_6);
+					labelString = null;
+					game.jc.static_fields[12].SetObject(labelString);
 				}
 			    
 			}
 		}
 		
-		private sealed class Z_use : Method
+		private sealed class ReadStringFile : Method
 		{
-			public  Z_use () : base(2)
+			public  ReadStringFile () : base(2)
 			{
 				this.parameters_real_size = this.parameters_size = 1;
 			}
@@ -1583,17 +1579,17 @@ namespace iAppli
 			
 			public override void Execute  (Environment env)
 			{
-				JavaObject AB_cla = env.DataStack.Pop() as JavaObject;
-				Object[] g_2 = AB_cla.jc.static_fields[46].GetObjectArray();
+				JavaObject game = env.DataStack.Pop() as JavaObject;
+				Object[] stringTables = game.jc.static_fields[46].GetObjectArray();
 				String str;
 				JavaObject y_arr;
 				int totalNum = 100;
 				for (int i = 0; i < totalNum; i++) {
-					y_arr = ((Object[])  g_2[0]) [i] as JavaObject;
+					y_arr = ((Object[])  stringTables[0]) [i] as JavaObject;
 					if (i<pathDat.Length){
 						str = pathDat[i];
 					} else {
-						((Object[])  g_2[0])[i] = null;
+						((Object[])  stringTables[0])[i] = null;
 						str = ""+i;
 					}
 					y_arr.fields[0].SetCharArray( (str).ToCharArray() );
@@ -1602,11 +1598,11 @@ namespace iAppli
 				}
 				
 				for (int i = 0; i < totalNum; i++) {
-					y_arr = ((Object[])  g_2[1]) [i] as JavaObject;
+					y_arr = ((Object[])  stringTables[1]) [i] as JavaObject;
 					if (i<mesDat.Length){
 						str = mesDat[i];
 					} else {
-						((Object[])  g_2[1])[i] = null;
+						((Object[])  stringTables[1])[i] = null;
 						str = ""+i*100;
 					}
 					y_arr.fields[0].SetCharArray( (str).ToCharArray() );
@@ -1614,8 +1610,8 @@ namespace iAppli
 					y_arr.fields[2].SetInt( str.Length );
 				}
 				
-				JavaClass X_cla = AB_cla.jc.constants[943].GetObject() as JavaClass;
-				Object[] Stages_txtData = X_cla.static_fields[21].GetObjectArray();
+				JavaClass stageClass = game.jc.constants[943].GetObject() as JavaClass;
+				Object[] Stages_txtData = stageClass.static_fields[21].GetObjectArray();
 				for (int i = 0; i < 12; i++) {
 					y_arr = Stages_txtData[i] as JavaObject;
 					str = mesDat[73 + i];
