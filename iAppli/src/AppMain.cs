@@ -560,11 +560,11 @@ namespace iAppli
 				JavaObject parent=env.DataStack.Pop() as JavaObject;
 		    	Object dO = parent.jc.static_fields[34].GetObject();
 				JavaObject S_jobj = dO as JavaObject;
-				Object L_board = parent.jc.static_fields[15].GetObjectArray();
+				Object[] L_board = parent.jc.static_fields[15].GetObjectArray();
 				
-				Int32[][] BB_board = new Int32[((Object[])L_board).Length][];
+				Int32[][] BB_board = new Int32[L_board.Length][];
 				for (int i = 0; i < BB_board.Length; i++) {
-					BB_board[i] = ((Object[])L_board)[i] as Int32[];
+					BB_board[i] = L_board[i] as Int32[];
 				}
 				
 				Int32 D_idx = parent.jc.static_fields[52].GetInt();
@@ -1093,38 +1093,38 @@ namespace iAppli
    				 JavaObject order_tmp;
     			JavaObject gOb = new JavaObject(this_.jc.constants[2].GetObject() as JavaClass);
 
-				JavaObject one = gOb.jc.static_fields[1].GetObject() as JavaObject;
-				Object Objects = one.fields[0].GetObjectArray();
+				JavaObject objectList = gOb.jc.static_fields[1].GetObject() as JavaObject;
+				Object[] elements = objectList.fields[0].GetObjectArray();
 				 
-				JavaObject[] tst = new JavaObject[((Object[])Objects).Length];
-				 for (int i = 0; i < ((Object[])Objects).Length; i++) {
-					 tst[i] = ((Object[])Objects)[i] as JavaObject;
+				JavaObject[] objects = new JavaObject[elements.Length];
+				 for (int i = 0; i < elements.Length; i++) {
+					 objects[i] = elements[i] as JavaObject;
 				 }
-				int len = size(tst);
+				int len = size(objects);
   				
 				for (h = len/2; h > 0; h /= 2) {  
 				    for (int j = h; j < len; j++) {  
 				      int i = j-h;  
 				      for (; i >= 0;) {  
 				      	
-				      	int y = GetSortPosY(tst[i]);
-				          int nextY = GetSortPosY(tst[i + h]);
+				      	int y = GetSortPosY(objects[i]);
+				          int nextY = GetSortPosY(objects[i + h]);
 
-				          int x = GetSortPosX(tst[i]);
-				          int nextX = GetSortPosX(tst[i + h]);
+				          int x = GetSortPosX(objects[i]);
+				          int nextX = GetSortPosX(objects[i + h]);
 				          
 				          if (y < nextY || (y == nextY && x > nextX)) {
 				          	break;
 				          }
-				          order_tmp = tst[i];
-				          tst[i] = tst[i + h];
-				          tst[i+h] = order_tmp;  
+				          order_tmp = objects[i];
+				          objects[i] = objects[i + h];
+				          objects[i+h] = order_tmp;  
 				          i -= h;  
 				      }  
 				  }
 				}
-				one.fields[0].SetObjectArray(tst);
-				gOb.jc.static_fields[1].SetObject(one);
+				objectList.fields[0].SetObjectArray(objects);
+				gOb.jc.static_fields[1].SetObject(objectList);
 			}
 			 
 		}
@@ -1322,7 +1322,7 @@ namespace iAppli
 				Int32[][] aL;
 			   	Int32[] cO_cnt = player.fields[41].GetIntArray();
 			   	cO_outX = player.fields[42].GetObjectArray();			   	
-			   	Byte[][] chk = (Byte[][])(object) cO_outX;
+			   	Byte[][] cornerHits = (Byte[][]) cO_outX;
         	
 			   	Byte[] cO_rare = player.fields[43].GetByteArray();
 			   	Int32[] cO_mycnt = player.fields[40].GetIntArray();
@@ -1331,20 +1331,20 @@ namespace iAppli
 			   	JavaObject egg2 = new JavaObject(player.jc.constants[104].GetObject() as JavaClass);
 			   	JavaObject tmp = new JavaObject(player.jc.constants[2].GetObject() as JavaClass);
 
-			   	JavaObject dat1 = egg1.jc.static_fields[1].GetObject() as JavaObject;
-			   	Object dat2 = dat1.fields[0].GetObjectArray();
+			   	JavaObject cardList = egg1.jc.static_fields[1].GetObject() as JavaObject;
+			   	Object[] elements = cardList.fields[0].GetObjectArray();
 			   
-			   	JavaObject[] dat4 = new JavaObject[((Object[])dat2).Length];
-				 for (int i12 = 0; i12 < ((Object[])dat2).Length; i12++) {
-					 dat4[i12] = ((Object[])dat2)[i12] as JavaObject;
+			   	JavaObject[] cards = new JavaObject[elements.Length];
+				 for (int i12 = 0; i12 < elements.Length; i12++) {
+					 cards[i12] = elements[i12] as JavaObject;
 				 }
 				
-				int count = size(dat4);
+				int count = size(cards);
 				int hitCount = 0;
 			   	
 			    for (h = 0; h < count; h++) {
-			    	if(dat4[h].fields[3].GetInt() == tmp.jc.static_fields[14].GetInt()) continue;
-			    		tmp = dat4[h];
+			    	if(cards[h].fields[3].GetInt() == tmp.jc.static_fields[14].GetInt()) continue;
+			    		tmp = cards[h];
 			    		i = toInt(tmp.fields[17].GetIntArray()[0]);
 			    		j = toInt(tmp.fields[17].GetIntArray()[1]);
 			    		k = 0;
@@ -1368,12 +1368,12 @@ namespace iAppli
 			                                
 			                                k++;
 			                                cO_rare[cardcn] = 1;
-			                                chk[corner][cardcn] = 1;
+			                                cornerHits[corner][cardcn] = 1;
 			                               
 			                                player.fields[43].SetByteArray(cO_rare);
-			                                player.fields[42].SetObjectArray(chk);
+			                                player.fields[42].SetObjectArray(cornerHits);
 			                                
-			                                cO_outX = chk;
+			                                cO_outX = cornerHits;
 													
 											if (player.fields[30].GetInt() == 1) {
 												break;
@@ -1435,15 +1435,15 @@ namespace iAppli
 				JavaObject jobjS = new JavaObject(this_.jc.constants[335].GetObject() as JavaClass);
 			   JavaObject E_jobj = new JavaObject(this_.jc.constants[2].GetObject() as JavaClass);
 			   JavaObject D_jobj = E_jobj.jc.static_fields[1].GetObject() as JavaObject;
-			   Object E_fields = D_jobj.fields[0].GetObjectArray();
+			   Object[] elements = D_jobj.fields[0].GetObjectArray();
 			   
-			   JavaObject[] Ary = new JavaObject[((Object[])E_fields).Length];
-				 for (int m1 = 0; m1 < ((Object[])E_fields).Length; m1++) {
-					 Ary[m1] = ((Object[])E_fields)[m1] as JavaObject;
+			   JavaObject[] objects = new JavaObject[elements.Length];
+				 for (int m1 = 0; m1 < elements.Length; m1++) {
+					 objects[m1] = elements[m1] as JavaObject;
 				 }
-				int n = size(Ary);
+				int n = size(objects);
 				 for(m = 0; m < n; m++){
-				 	jobjS = Ary[m];
+				 	jobjS = objects[m];
 			    	env.DataStack.Push(jobjS);
 			   		env.DataStack.Push(graphics);
 					env.ExecuteFromNative(jobjS.jc.methods[19]);
@@ -1582,42 +1582,42 @@ namespace iAppli
 				JavaObject game = env.DataStack.Pop() as JavaObject;
 				Object[] stringTables = game.jc.static_fields[46].GetObjectArray();
 				String str;
-				JavaObject y_arr;
+				JavaObject stringObject;
 				int totalNum = 100;
 				for (int i = 0; i < totalNum; i++) {
-					y_arr = ((Object[])  stringTables[0]) [i] as JavaObject;
+					stringObject = ((Object[])  stringTables[0]) [i] as JavaObject;
 					if (i<pathDat.Length){
 						str = pathDat[i];
 					} else {
 						((Object[])  stringTables[0])[i] = null;
 						str = ""+i;
 					}
-					y_arr.fields[0].SetCharArray( (str).ToCharArray() );
-					y_arr.fields[1].SetInt( 0 );
-					y_arr.fields[2].SetInt( str.Length );
+					stringObject.fields[0].SetCharArray( (str).ToCharArray() );
+					stringObject.fields[1].SetInt( 0 );
+					stringObject.fields[2].SetInt( str.Length );
 				}
 				
 				for (int i = 0; i < totalNum; i++) {
-					y_arr = ((Object[])  stringTables[1]) [i] as JavaObject;
+					stringObject = ((Object[])  stringTables[1]) [i] as JavaObject;
 					if (i<mesDat.Length){
 						str = mesDat[i];
 					} else {
 						((Object[])  stringTables[1])[i] = null;
 						str = ""+i*100;
 					}
-					y_arr.fields[0].SetCharArray( (str).ToCharArray() );
-					y_arr.fields[1].SetInt( 0 );
-					y_arr.fields[2].SetInt( str.Length );
+					stringObject.fields[0].SetCharArray( (str).ToCharArray() );
+					stringObject.fields[1].SetInt( 0 );
+					stringObject.fields[2].SetInt( str.Length );
 				}
 				
 				JavaClass stageClass = game.jc.constants[943].GetObject() as JavaClass;
 				Object[] Stages_txtData = stageClass.static_fields[21].GetObjectArray();
 				for (int i = 0; i < 12; i++) {
-					y_arr = Stages_txtData[i] as JavaObject;
+					stringObject = Stages_txtData[i] as JavaObject;
 					str = mesDat[73 + i];
-					y_arr.fields[0].SetCharArray((str).ToCharArray());
-					y_arr.fields[1].SetInt(0);
-					y_arr.fields[2].SetInt(str.Length);
+					stringObject.fields[0].SetCharArray((str).ToCharArray());
+					stringObject.fields[1].SetInt(0);
+					stringObject.fields[2].SetInt(str.Length);
 				}
 				System.Console.WriteLine("");
 							
